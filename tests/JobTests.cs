@@ -24,10 +24,12 @@ public sealed class JobTests : IDisposable
     private static readonly Encoding Cp932 = Encoding.GetEncoding(932);
     private readonly string scratch = Path.Combine(Path.GetTempPath(), "installer-job-" + Guid.NewGuid().ToString("N"));
     private readonly string home;
+    private readonly string release;
 
     public JobTests()
     {
         home = Directory.CreateDirectory(Path.Combine(scratch, "home")).FullName;
+        release = Path.Combine(scratch, "release");
     }
 
     public void Dispose()
@@ -134,20 +136,20 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void SelfTestPassesItsScenariosAndRefusesAFolderWithoutTheGame()
     {
-        string exe = Release(Path.Combine(scratch, "release"));
+        string exe = Release(release);
         Assert.Equal(0, Finish(Start(exe, "--self-test", Stubs("game"), Stubs("previous/script.bin"))));
         var report = (Dictionary<string, object>)new JavaScriptSerializer().DeserializeObject(
-            File.ReadAllText(Path.Combine(scratch, "release", "reports", "installer-tests.json")));
+            File.ReadAllText(Path.Combine(release, "reports", "installer-tests.json")));
         Assert.Equal(16, ((object[])report["passed"]).Length);
 
         Assert.Equal(1, Finish(Start(exe, "--self-test", home, Stubs("previous/script.bin"))));
-        Assert.Contains("panicon.exe", File.ReadAllText(Path.Combine(scratch, "release", "selftest.log")));
+        Assert.Contains("panicon.exe", File.ReadAllText(Path.Combine(release, "selftest.log")));
     }
 
     [Fact]
     public void CommandLineInstallsAndUninstalls()
     {
-        string exe = Release(Path.Combine(scratch, "release"));
+        string exe = Release(release);
         string game = Game();
         Assert.Equal(0, Confirm(Start(exe, "--install", game)));
         Assert.True(SameFile(Stubs("payload/script.bin"), Path.Combine(game, "script.bin")));
@@ -157,7 +159,7 @@ public sealed class JobTests : IDisposable
         Assert.Contains("Panicon Proxy SC Bold (TrueType)", File.ReadAllText(FontValue));
         string config = Cp932.GetString(File.ReadAllBytes(UserConfig));
         Assert.Contains("Face=Panicon Proxy SC\r\nBold=1\r\nDialogueSize=26", config);
-        Assert.True(File.Exists(Path.Combine(scratch, "release", "install.log")));
+        Assert.True(File.Exists(Path.Combine(release, "install.log")));
 
         Assert.Equal(0, Confirm(Start(exe, "--uninstall", game)));
         foreach (string name in new[] { "script.bin", "panicon.bin", "configure.cfg", "panicon.exe" })
@@ -171,9 +173,9 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void InstallOfAMissingFolderFailsWithItsReasonInTheLog()
     {
-        string exe = Release(Path.Combine(scratch, "release"));
+        string exe = Release(release);
         Assert.Equal(1, Confirm(Start(exe, "--install", Path.Combine(scratch, "missing"))));
-        Assert.Contains("游戏目录不存在", File.ReadAllText(Path.Combine(scratch, "release", "install.log")));
+        Assert.Contains("游戏目录不存在", File.ReadAllText(Path.Combine(release, "install.log")));
     }
 
     [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(string name);
