@@ -500,9 +500,11 @@ internal static partial class FontPatchInstaller
                     record.UserConfigOriginalHash,
                 "用户配置的原始备份缺失或不同。");
         }
-        // The patched hash is refreshed on every run, so uninstall can recognise the file as
-        // unchanged since the latest size choice.
-        record.UserConfigPatchedHash = Hash(after);
+        // The patched hash follows the latest size choice only while the file still holds exactly
+        // what the patch wrote. Uninstall puts the whole original back for a file matching it, so
+        // options the game saved since the install must send it down the merging path instead.
+        if (record.UserConfigPatchedHash == null || Hash(before) == record.UserConfigPatchedHash)
+            record.UserConfigPatchedHash = Hash(after);
         record.DialogueSize = deployment.DialogueSize;
         return new UserConfigEdit
         {

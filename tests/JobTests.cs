@@ -168,6 +168,13 @@ public sealed class JobTests : IDisposable
         Assert.False(File.Exists(UserConfig));
         Assert.False(File.Exists(Font));
         Assert.DoesNotContain("Panicon Proxy SC", File.Exists(FontValue) ? File.ReadAllText(FontValue) : "");
+
+        // The game saves an option of its own, a repair follows, then uninstall: the option stays.
+        Assert.Equal(0, Confirm(Start(exe, "--install", game)));
+        File.AppendAllText(UserConfig, "[Screen]\r\nWindowWidth=1280\r\n", Cp932);
+        Assert.Equal(0, Confirm(Start(exe, "--install", game)));
+        Assert.Equal(0, Confirm(Start(exe, "--uninstall", game)));
+        Assert.Equal("\r\n[Screen]\r\nWindowWidth=1280\r\n", Cp932.GetString(File.ReadAllBytes(UserConfig)));
     }
 
     [Fact]
