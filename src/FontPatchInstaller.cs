@@ -190,9 +190,9 @@ internal static partial class FontPatchInstaller
     /// </summary>
     private static string DefaultGameDirectory()
     {
-        string releaseParent = Package.TrimEnd(Path.DirectorySeparatorChar);
-        var parent = Directory.GetParent(releaseParent);
-        foreach (string candidate in new[] { releaseParent, parent == null ? null : parent.FullName })
+        string release = Package.TrimEnd(Path.DirectorySeparatorChar);
+        var parent = Directory.GetParent(release);
+        foreach (string candidate in new[] { release, parent == null ? null : parent.FullName })
         {
             if (candidate != null &&
                 Hash(Path.Combine(candidate, "panicon.exe")) == GameExeHash)
