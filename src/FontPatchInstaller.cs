@@ -770,10 +770,10 @@ internal static partial class FontPatchInstaller
                 Hash(Path.Combine(backup, "configure.cfg.orig")) == record.ConfigOriginalHash,
             "原件备份缺失或不同，修复已停止。");
         byte[] previousRecord = File.ReadAllBytes(manifest);
-        string stagedScript = Path.Combine(game, "_panicon_acp_fix_" + Guid.NewGuid().ToString("N"));
-        string stagedNewScript = stagedScript + ".script.tmp";
-        string stagedOldScript = stagedScript + ".rollback.tmp";
-        string stagedRecord = stagedScript + ".record.tmp";
+        string stagedPrefix = Path.Combine(game, "_panicon_acp_fix_" + Guid.NewGuid().ToString("N"));
+        string stagedNewScript = stagedPrefix + ".script.tmp";
+        string stagedOldScript = stagedPrefix + ".rollback.tmp";
+        string stagedRecord = stagedPrefix + ".record.tmp";
         bool scriptApplied = false;
         bool recordApplied = false;
         try
@@ -919,10 +919,10 @@ internal static partial class FontPatchInstaller
 
         // Staged copies sit next to their targets, so File.Replace and File.Move stay on one
         // volume.
-        string stagedDirectory = Path.Combine(game, "_panicon_font_" + Guid.NewGuid().ToString("N"));
-        string stagedScript = stagedDirectory + ".script.tmp";
-        string stagedSystem = stagedDirectory + ".system.tmp";
-        string stagedConfig = stagedDirectory + ".config.tmp";
+        string stagedPrefix = Path.Combine(game, "_panicon_font_" + Guid.NewGuid().ToString("N"));
+        string stagedScript = stagedPrefix + ".script.tmp";
+        string stagedSystem = stagedPrefix + ".system.tmp";
+        string stagedConfig = stagedPrefix + ".config.tmp";
         bool copiedFont = false;
         bool wroteRegistry = false;
         bool loadedFont = false;
