@@ -1303,8 +1303,7 @@ internal static partial class FontPatchInstaller
                 Hash(sourceSystem) == OriginalSystemHash && File.Exists(sourceConfig),
             "自检需要原版脚本和配置备份。");
 
-        string temp = Path.GetTempPath();
-        string root = Path.Combine(temp, "PaniconFontTest-" + Guid.NewGuid().ToString("N"));
+        string root = Path.Combine(Path.GetTempPath(), "PaniconFontTest-" + Guid.NewGuid().ToString("N"));
         // The non-ASCII directory name makes every scenario run on a path outside the ASCII range.
         string game = Path.Combine(root, "日本語目录", "game");
         string registryRoot = @"Software\PaniconFontPatchTests\" + Guid.NewGuid().ToString("N");
