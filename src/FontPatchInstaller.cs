@@ -1429,14 +1429,14 @@ internal static partial class FontPatchInstaller
 
             copyGame();
             Install(game, deployment);
-            byte[] changedConfig = File.ReadAllBytes(Path.Combine(game, "configure.cfg"));
+            byte[] patchedGameConfig = File.ReadAllBytes(Path.Combine(game, "configure.cfg"));
             File.AppendAllText(Path.Combine(game, "configure.cfg"), "\r\nExternal=1", Cp932);
             rejected = false;
             try { Uninstall(game, deployment); }
             catch (InvalidOperationException) { rejected = true; }
             Require(rejected && Hash(Path.Combine(game, "script.bin")) == PatchedScriptHash,
                 "自检：卸载覆盖了外部修改。");
-            File.WriteAllBytes(Path.Combine(game, "configure.cfg"), changedConfig);
+            File.WriteAllBytes(Path.Combine(game, "configure.cfg"), patchedGameConfig);
             File.Copy(Path.Combine(game, BackupName, "script.bin.orig"),
                 Path.Combine(game, "script.bin"), true);
             Uninstall(game, deployment);
@@ -1625,7 +1625,7 @@ internal static partial class FontPatchInstaller
 
             copyGame();
             Install(game, deployment);
-            byte[] externalSystem = File.ReadAllBytes(Path.Combine(game, "panicon.bin"));
+            byte[] patchedSystem = File.ReadAllBytes(Path.Combine(game, "panicon.bin"));
             File.AppendAllText(Path.Combine(game, "panicon.bin"), "external");
             rejected = false;
             try { Install(game, deployment); }
@@ -1636,7 +1636,7 @@ internal static partial class FontPatchInstaller
             catch (InvalidOperationException) { rejected = true; }
             Require(rejected && Hash(Path.Combine(game, "script.bin")) == PatchedScriptHash,
                 "自检：卸载未在修改其他资源前拒绝外部 panicon.bin。");
-            File.WriteAllBytes(Path.Combine(game, "panicon.bin"), externalSystem);
+            File.WriteAllBytes(Path.Combine(game, "panicon.bin"), patchedSystem);
             Uninstall(game, deployment);
             tests.Add("external panicon.bin modifications block repair and uninstall before modifying other files");
 
