@@ -548,7 +548,7 @@ internal static partial class FontPatchInstaller
     // game directory. Repair it idempotently with the same atomic path used to
     // create an installation. The user's window/audio selections are left
     // untouched.
-    private static void RepairUserConfig(string game, InstallRecord record,
+    private static void RepairInstall(string game, InstallRecord record,
         Deployment deployment)
     {
         string manifest = Path.Combine(game, ManifestName);
@@ -869,10 +869,10 @@ internal static partial class FontPatchInstaller
                 UpgradeScript(game, existing, deployment);
                 // The manifest is read again because UpgradeScript rewrote it with the new script
                 // hash.
-                RepairUserConfig(game, ReadRecord(manifest), deployment);
+                RepairInstall(game, ReadRecord(manifest), deployment);
                 return;
             }
-            RepairUserConfig(game, existing, deployment);
+            RepairInstall(game, existing, deployment);
             return;
         }
         // Marker files from an earlier hook-based patch block the install until that patch is
